@@ -198,7 +198,7 @@ namespace DataModelSearcherApp
                                                         }
 
                                                         tmpDependecy += query.DataSource.Table;
-                                                        if (!SqlDependencies.ContainsKey(tmpDependecy))
+                                                        if (!SequenceSqlDependencies.ContainsKey(tmpDependecy))
                                                         {
                                                             SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
                                                         }
@@ -206,7 +206,7 @@ namespace DataModelSearcherApp
                                                     }
                                                     if (query.DataSource.TypeKind == EntityDataSourceTypeKind.Command)
                                                     {
-                                                        if (!SqlDependencies.ContainsKey(query.DataSource.Name))
+                                                        if (!SequenceSqlDependencies.ContainsKey(query.DataSource.Name))
                                                         {
                                                             string tmpDependecy = ((DbDataSourceDefinition)dataModel.DataSources[query.DataSource.Name.LocalName]).CommandText;
                                                             SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
