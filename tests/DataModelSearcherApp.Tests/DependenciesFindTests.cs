@@ -18,20 +18,12 @@ namespace DataModelSearcherApp.Tests
     {
         public static readonly string SqlServer = Path.Combine(AppContext.BaseDirectory, "sqlserver");
 
-        // The host's part, then Find from the first workflow.
-        private static DependenciesFind Find(string sqlServer, params Workflow[] workflows)
+        // The host's part, then Find from the root.
+        private static DependenciesFind Find(string sqlServer, Guid root, params WorkflowSpace[] spaces)
         {
-            Program.Host(sqlServer, workflows.Select(Program.Space).ToArray());
+            Program.Host(sqlServer, spaces);
             DependenciesFind find = new DependenciesFind();
-            find.Find(workflows[0].Id, true);
-            return find;
-        }
-
-        private static DependenciesFind FindInExample()
-        {
-            Program.Host(SqlServer, Program.Workflows());
-            DependenciesFind find = new DependenciesFind();
-            find.Find(Program.OrderHandlingId, true);
+            find.Find(root, true);
             return find;
         }
 
@@ -74,7 +66,7 @@ namespace DataModelSearcherApp.Tests
         [Fact]
         public void FindWalksEachObjectsDependenciesOnItsOwnConnection()
         {
-            SpecialDictionary dependencies = FindInExample().SqlDependencies;
+            SpecialDictionary dependencies = Find(SqlServer, Program.OrderHandlingId, Program.Workflows()).SqlDependencies;
 
             Assert.Equal(new[]
             {
@@ -94,7 +86,7 @@ namespace DataModelSearcherApp.Tests
         [Fact]
         public void ScriptsCreateOrAlterEachProcedureViewAndFunctionReached()
         {
-            var scripts = FindInExample().GetSqlScripts();
+            var scripts = Find(SqlServer, Program.OrderHandlingId, Program.Workflows()).GetSqlScripts();
 
             Assert.Equal(new[] { "fnOrderTotal", "usp_CreateInvoice", "usp_GetSalesReport", "usp_ProcessOrder", "vwOrderSummary" }, scripts.Select(s => s.Name).OrderBy(n => n, StringComparer.Ordinal));
             string view = scripts.Single(s => s.Name == "vwOrderSummary").SQL;
@@ -120,7 +112,7 @@ namespace DataModelSearcherApp.Tests
             Workflow workflow = new Workflow { Id = Guid.NewGuid(), Name = "Importer" };
             workflow.Activities.Add(new DataBoundActivity { DataModel = dataModel });
 
-            DependenciesFind find = Find(SqlServer, workflow);
+            DependenciesFind find = Find(SqlServer, workflow.Id, Program.Space(workflow));
 
             Assert.Equal("StoredProcedure", find.SqlDependencies["sequence.dbo.usp_createinvoice"].Type);
             Assert.Contains(find.GetSqlScripts(), s => s.Name == "usp_CreateInvoice");
@@ -135,7 +127,7 @@ namespace DataModelSearcherApp.Tests
         {
             Workflow workflow = new Workflow { Id = Guid.NewGuid(), Name = "Missing", Activities = { Program.Procedure(procedure) } };
 
-            DependenciesFind find = Find(SqlServer, workflow);
+            DependenciesFind find = Find(SqlServer, workflow.Id, Program.Space(workflow));
 
             Assert.Equal(new[] { key }, find.SqlDependencies.Keys);
             Assert.Equal("UnresolvedEntity", find.SqlDependencies[key].Type);
@@ -147,7 +139,7 @@ namespace DataModelSearcherApp.Tests
         {
             Workflow workflow = new Workflow { Id = Guid.NewGuid(), Name = "Offline", Activities = { Program.Procedure("usp_ProcessOrder") } };
 
-            DependenciesFind find = Find(Path.Combine(SqlServer, "no such server"), workflow);
+            DependenciesFind find = Find(Path.Combine(SqlServer, "no such server"), workflow.Id, Program.Space(workflow));
 
             Assert.Equal(new[] { "sequence.dbo.usp_processorder" }, find.SqlDependencies.Keys);
             Assert.Equal("UnresolvedEntity", find.SqlDependencies["sequence.dbo.usp_processorder"].Type);
