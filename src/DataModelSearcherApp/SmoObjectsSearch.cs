@@ -244,7 +244,7 @@ namespace DataModelSearcherApp
  declare @object_id int
  declare @datetime_val datetime
  set @objectName = '{name}'
- set @object_id = object_id(@objectName);
+ set @object_id = object_id(quotename('{schema}') + '.' + quotename(@objectName));
  set @datetime_val = '{creationDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff")}'
  if exists(select * from sys.extended_properties where name = 'CreationDate' and major_id = @object_id)
  begin
