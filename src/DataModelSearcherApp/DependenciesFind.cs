@@ -102,7 +102,7 @@ namespace DataModelSearcherApp
         }
 
 
-        private void CheckSQLDependencies(Activity activity)
+        private void CheckSQLDependencies(Activity activity, SpecialDictionary sqlDependencies)
         {
 
             if (activity is StoredProcedureActivity)
@@ -123,7 +123,7 @@ namespace DataModelSearcherApp
                     }
 
                     string StoredProcedureName = CleanSPName(a.StoredProcedureName);
-                    SequenceSqlDependencies.AddUnique(StoredProcedureName, new SqlDependency(StoredProcedureName, connectionName));
+                    sqlDependencies.AddUnique(StoredProcedureName, new SqlDependency(StoredProcedureName, connectionName));
 
 
                 }
@@ -158,14 +158,14 @@ namespace DataModelSearcherApp
                                             }
                                             tmpDependecy += query.DataSource.Table;
 
-                                            SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
+                                            sqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
 
                                         }
                                         if (query.DataSource.TypeKind == EntityDataSourceTypeKind.Command)
                                         {
 
                                             string tmpDependecy = ((DbDataSourceDefinition)dataModel.DataSources[query.DataSource.Name.LocalName]).CommandText;
-                                            SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
+                                            sqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
                                         }
                                     }
                                 }
@@ -198,18 +198,18 @@ namespace DataModelSearcherApp
                                                         }
 
                                                         tmpDependecy += query.DataSource.Table;
-                                                        if (!SequenceSqlDependencies.ContainsKey(tmpDependecy))
+                                                        if (!sqlDependencies.ContainsKey(tmpDependecy))
                                                         {
-                                                            SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
+                                                            sqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
                                                         }
 
                                                     }
                                                     if (query.DataSource.TypeKind == EntityDataSourceTypeKind.Command)
                                                     {
-                                                        if (!SequenceSqlDependencies.ContainsKey(query.DataSource.Name))
+                                                        if (!sqlDependencies.ContainsKey(query.DataSource.Name))
                                                         {
                                                             string tmpDependecy = ((DbDataSourceDefinition)dataModel.DataSources[query.DataSource.Name.LocalName]).CommandText;
-                                                            SequenceSqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
+                                                            sqlDependencies.AddUnique(tmpDependecy, new SqlDependency(tmpDependecy, query.DataSource.Database));
                                                         }
                                                     }
                                                 }
@@ -242,11 +242,11 @@ namespace DataModelSearcherApp
                         }
                         if (!string.IsNullOrEmpty(ss.Name))
                         {
-                            SequenceSqlDependencies.AddUnique(ss.Name, new SqlDependency(ss.Name, connectionName));
+                            sqlDependencies.AddUnique(ss.Name, new SqlDependency(ss.Name, connectionName));
                         }
                         if (ss.Name != ss.CommandText && !string.IsNullOrEmpty(ss.CommandText))
                         {
-                            SequenceSqlDependencies.AddUnique(ss.CommandText, new SqlDependency(ss.CommandText, connectionName));
+                            sqlDependencies.AddUnique(ss.CommandText, new SqlDependency(ss.CommandText, connectionName));
                         }
                     }
 
@@ -275,7 +275,11 @@ namespace DataModelSearcherApp
 
 
 
-                    CheckSQLDependencies(activity);
+                    CheckSQLDependencies(activity, sqlDependencies);
+                    foreach (KeyValuePair<string, SqlDependency> dep in sqlDependencies)
+                    {
+                        SequenceSqlDependencies.AddUnique(dep.Key, dep.Value);
+                    }
 
                     if (sqlDependencies.Count() > 0)
                     {
@@ -381,7 +385,6 @@ namespace DataModelSearcherApp
                 SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(localConnectionString);
                 database = builder.InitialCatalog;
             }
-
 
 
             switch (connectionName.ToLower())

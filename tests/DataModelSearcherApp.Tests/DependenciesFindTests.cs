@@ -5,6 +5,7 @@ using PNMsoft.Sequence.Data;
 using PNMsoft.Sequence.Data.Modeling;
 using PNMsoft.Sequence.DataAnnotations;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -66,7 +67,13 @@ namespace DataModelSearcherApp.Tests
         [Fact]
         public void FindWalksEachObjectsDependenciesOnItsOwnConnection()
         {
-            SpecialDictionary dependencies = Find(SqlServer, Program.OrderHandlingId, Program.Workflows()).SqlDependencies;
+            Program.Host(SqlServer, Program.Workflows());
+            DependenciesFind find = new DependenciesFind();
+            Dictionary<Guid, Dependency> processes = find.Find(Program.OrderHandlingId, true);
+            SpecialDictionary dependencies = find.SqlDependencies;
+
+            // Each process holds what its own activities name.
+            Assert.Equal(new[] { "usp_processorder", "dbo.tblorders usp_getsalesreport", "dbo.usp_createinvoice" }, processes.Values.Select(p => string.Join(" ", p.SqlDependencies.Keys)));
 
             Assert.Equal(new[]
             {
