@@ -385,8 +385,7 @@ namespace DataModelSearcherApp
                 SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(localConnectionString);
                 database = builder.InitialCatalog;
             }
-
-
+            else
             switch (connectionName.ToLower())
             {
                 case "(local)":

@@ -142,6 +142,18 @@ namespace DataModelSearcherApp.Tests
         }
 
         [Fact]
+        public void AConnectionNamedInParenthesesIsTheSequenceDatabase()
+        {
+            Workflow workflow = new Workflow { Id = Guid.NewGuid(), Name = "Local" };
+            workflow.Activities.Add(new StoredProcedureActivity { StoredProcedureName = "usp_CreateInvoice", DataSource = new DbDataSourceDefinition { ConnectionName = "(Sequence)" } });
+
+            DependenciesFind find = Find(SqlServer, workflow.Id, Program.Space(workflow));
+
+            Assert.Equal("StoredProcedure", find.SqlDependencies["sequence.dbo.usp_createinvoice"].Type);
+            Assert.Contains(find.GetSqlScripts(), s => s.Name == "usp_CreateInvoice");
+        }
+
+        [Fact]
         public void AServerThatCannotBeReachedLeavesItsObjectsUnresolved()
         {
             Workflow workflow = new Workflow { Id = Guid.NewGuid(), Name = "Offline", Activities = { Program.Procedure("usp_ProcessOrder") } };
