@@ -228,25 +228,25 @@ namespace DataModelSearcherApp
                     }
 
 
-                    DbDataSourceDefinition ss = ((DataBoundActivity)activity).DataSource;
-                    if (ss != null)
+                    DbDataSourceDefinition dataSource = ((DataBoundActivity)activity).DataSource;
+                    if (dataSource != null)
                     {
                         string connectionName;
-                        if (ss.UseDefaultConnection == true)
+                        if (dataSource.UseDefaultConnection == true)
                         {
                             connectionName = "";
                         }
                         else
                         {
-                            connectionName = ss.ConnectionName;
+                            connectionName = dataSource.ConnectionName;
                         }
-                        if (!string.IsNullOrEmpty(ss.Name))
+                        if (!string.IsNullOrEmpty(dataSource.Name))
                         {
-                            sqlDependencies.AddUnique(ss.Name, new SqlDependency(ss.Name, connectionName));
+                            sqlDependencies.AddUnique(dataSource.Name, new SqlDependency(dataSource.Name, connectionName));
                         }
-                        if (ss.Name != ss.CommandText && !string.IsNullOrEmpty(ss.CommandText))
+                        if (dataSource.Name != dataSource.CommandText && !string.IsNullOrEmpty(dataSource.CommandText))
                         {
-                            sqlDependencies.AddUnique(ss.CommandText, new SqlDependency(ss.CommandText, connectionName));
+                            sqlDependencies.AddUnique(dataSource.CommandText, new SqlDependency(dataSource.CommandText, connectionName));
                         }
                     }
 
@@ -288,10 +288,10 @@ namespace DataModelSearcherApp
 
                     if (RecursiveFind && activity is SubWorkflowActivity)
                     {
-                        SubWorkflowActivity ss = (SubWorkflowActivity)activity;
-                        if (ss.SubWorkflowRef != null && ss.SubWorkflowRef.Workflow != null)
+                        SubWorkflowActivity subWorkflow = (SubWorkflowActivity)activity;
+                        if (subWorkflow.SubWorkflowRef != null && subWorkflow.SubWorkflowRef.Workflow != null)
                         {
-                            Guid subworkflowId = ss.SubWorkflowRef.Workflow.Id;
+                            Guid subworkflowId = subWorkflow.SubWorkflowRef.Workflow.Id;
                             CheckProcess(subworkflowId, workflowName);
                         }
                     }
@@ -299,8 +299,8 @@ namespace DataModelSearcherApp
                     if (RecursiveFind && activity is InProcessServiceConsumerActivity)
                     {
                         Guid subworkflowId = Guid.Empty;
-                        InProcessServiceConsumerActivity test = (InProcessServiceConsumerActivity)activity;
-                        string BindingsXml = test.Method.BindingsXml;
+                        InProcessServiceConsumerActivity serviceConsumer = (InProcessServiceConsumerActivity)activity;
+                        string BindingsXml = serviceConsumer.Method.BindingsXml;
                         try
                         {
                             using (StringReader reader = new StringReader(BindingsXml))
