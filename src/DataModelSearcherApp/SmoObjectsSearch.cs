@@ -86,15 +86,15 @@ namespace DataModelSearcherApp
             try
             {
                 var dataBase = _srv.Databases[dbName];
-                bool isLikelyRelevantObject = false;
-                bool isLikelyRelevantObject2 = false;
+                bool isLikelySP = false;
+                bool isLikelyView = false;
                 bool isLikelyRelevantTable = false;
 
                 ScriptSchemaObjectBase smo = null;
 
                 if (smo == null && IsLikelyToBeSP(name))
                 {
-                    isLikelyRelevantObject = true;
+                    isLikelySP = true;
                     if (dataBase.StoredProcedures.Contains(name, schema))
                     {
                         smo = dataBase.StoredProcedures[name, schema];
@@ -102,7 +102,7 @@ namespace DataModelSearcherApp
                 }
                 else if (smo == null && IsLikelyToBeView(name))
                 {
-                    isLikelyRelevantObject2 = true;
+                    isLikelyView = true;
                     if (dataBase.Views.Contains(name, schema))
                     {
                         smo = dataBase.Views[name, schema];
@@ -118,11 +118,11 @@ namespace DataModelSearcherApp
 
                 if (smo == null && !isLikelyRelevantTable)
                 {
-                    if (!isLikelyRelevantObject && dataBase.StoredProcedures.Contains(name, schema))
+                    if (!isLikelySP && dataBase.StoredProcedures.Contains(name, schema))
                     {
                         smo = dataBase.StoredProcedures[name, schema];
                     }
-                    else if (!isLikelyRelevantObject2 && dataBase.Views.Contains(name, schema))
+                    else if (!isLikelyView && dataBase.Views.Contains(name, schema))
                     {
                         smo = dataBase.Views[name, schema];
                     }
