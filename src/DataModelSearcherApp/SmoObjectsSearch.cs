@@ -137,8 +137,7 @@ namespace DataModelSearcherApp
                     DependencyWalker depWalker = new DependencyWalker(_srv);
                     DependencyTree depTree = depWalker.DiscoverDependencies(new Microsoft.SqlServer.Management.Sdk.Sfc.Urn[] { smo.Urn }, DependencyType.Parents);
 
-                    DependencyTreeNode rootNode = depTree;
-                    objsNames = IterateOverDependencies(rootNode?.FirstChild, dbName, name, objsNames, level);
+                    objsNames = IterateOverDependencies(depTree?.FirstChild, dbName, name, objsNames, level);
                 }
                 else
                 {
